@@ -98,7 +98,7 @@ namespace System.Security.CryptographyX.KeyDerivation
 					salt = (byte[])FixedSalt.Clone();
 				else
 					salt = (byte[])Salt.Clone();
-				byte[] thisv = (new UTF8Encoding(false)).GetBytes("Drive_Bytes_Rfc2898_V1");
+				byte[] thisv = (new UTF8Encoding(false)).GetBytes($"Drive_Bytes_Rfc2898_V1:{iterationcount}:{algo}:{KeySize}");
 				string _ID = GenerateIDformSaltAndPass(salt, _PassBytes, thisv);
 				IVKey holdedIV = null;
 				if (IVKeyHolder_Rfc2898.TryGetValue(_ID, out holdedIV))
@@ -139,7 +139,7 @@ namespace System.Security.CryptographyX.KeyDerivation
 					salt = (byte[])FixedSalt.Clone();
 				else
 					salt = (byte[])Salt.Clone();
-				byte[] thisv = (new UTF8Encoding(false)).GetBytes("Drive_Bytes_Argon2id_V1");
+				byte[] thisv = (new UTF8Encoding(false)).GetBytes($"Drive_Bytes_Argon2id_V1:{iterationcount}:{KeySize}:{memorysize}");
 				string _ID = GenerateIDformSaltAndPass(salt, _PassBytes, thisv);
 				IVKey holdedIV = null;
 				if (IVKeyHolder_Argon2id.TryGetValue(_ID, out holdedIV))

@@ -86,7 +86,7 @@ namespace System.Security.CryptographyX.Random
             for (int i = 0; i < values.Length; i++)
             {
                 {
-                    values[i] = (RotateLeft(s[1] * 5, 7) * 9 >> 11) * REAL_UNIT_UINT;
+                    values[i] = (RotateLeft(s[(p + 1) & 15] * 5, 7) * 9 >> 11) * REAL_UNIT_UINT;
                     {
                         int p0 = p;
                         p = (p + 1) & 15;
@@ -227,6 +227,7 @@ namespace System.Security.CryptographyX.Random
             if (reset_states)
             {
                 this.s = initialize(seed_);
+                p = 0;
             }
 
             ulong[] t = new ulong[this.s.Length];

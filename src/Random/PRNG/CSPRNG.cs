@@ -114,9 +114,6 @@ namespace System.Security.CryptographyX.Random.PRNG
             ulong tmp = Next_Ulong();
             long result = (long)tmp;
 
-            // get sign  
-            if (tmp > long.MaxValue) result = -result;
-
             double dresult = result;
             // Adding long.MaxValue moves the signed range to start near 0; dividing by
             // ulong.MaxValue scales it to about 0 to 1.

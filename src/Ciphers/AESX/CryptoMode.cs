@@ -1,0 +1,8 @@
+namespace System.Security.CryptographyX.Ciphers.AESX
+{
+    public enum CryptoMode
+    {
+        Encrypt,
+        Decrypt
+    }
+}
