@@ -327,7 +327,7 @@ namespace System.Security.CryptographyX
 
         public static void ClearByteArrayFromMemory(ref byte[] b, bool SetToNull)
         {
-            int len = 1;
+            int len = 0;
             try
             {
                 if (b != null && b.Length > 0)
@@ -349,7 +349,7 @@ namespace System.Security.CryptographyX
 
         public static void ClearByteArrayFromMemory(ref char[] b, bool SetToNull)
         {
-            int len = 1;
+            int len = 0;
             try
             {
                 if (b != null && b.Length > 0)
@@ -554,8 +554,8 @@ namespace System.Security.CryptographyX
             if (b == null)
                 throw new ArgumentNullException(nameof(b));
 
-            if (b.Length != 2)
-                throw new ArgumentOutOfRangeException(nameof(b));
+            if (offset < 0 || offset + 1 >= b.Length)
+                throw new ArgumentOutOfRangeException(nameof(offset));
 
             return (ushort)(b[offset + 0] | (b[1 + offset] << 8));
         }

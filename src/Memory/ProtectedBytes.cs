@@ -7,7 +7,7 @@ namespace System.Security.CryptographyX.Memory
 {    
     /// <summary>
     /// Holds secret bytes padded to a multiple of 512 and, in AES mode, stores only the encrypted
-    /// copy between calls. ID is the SHA-512 of the plaintext and also serves as the AES password.
+    /// copy between calls. ID is the SHA-512 of the plaintext; the AES password is random for each instance.
     /// </summary>
     public class ProtectedBytes: IDisposable
     {
@@ -20,6 +20,9 @@ namespace System.Security.CryptographyX.Memory
 
         // encrypted copy of Data in AES mode
         private byte[] DataAesEncrypted;
+
+        // AES password of this instance, random and never derived from Data
+        private byte[] AesPassword = Utils.GetRandomBytes(64);
 
         // unencrypted length
         private int DataLengthOriginal;
@@ -67,7 +70,7 @@ namespace System.Security.CryptographyX.Memory
             // Default
            if (ProtectionMode_ == MemoryProtectionMode.AES)
            {
-               ProtectedMemoryHelper.Protect_AES(ref Data, ID);
+               ProtectedMemoryHelper.Protect_AES(ref Data, AesPassword);
                // safe array encrypted
                DataAesEncrypted = new byte[Data.Length];
                Data.CopyTo(DataAesEncrypted, 0);
@@ -88,7 +91,7 @@ namespace System.Security.CryptographyX.Memory
             {
                 Data = new byte[DataAesEncrypted.Length];
                 DataAesEncrypted.CopyTo(Data, 0);
-                ProtectedMemoryHelper.UnProtect_AES(ref Data, ID);
+                ProtectedMemoryHelper.UnProtect_AES(ref Data, AesPassword);
             }
         }
 
@@ -142,8 +145,7 @@ namespace System.Security.CryptographyX.Memory
         }
 
         /// <summary>
-        /// The SHA-512 of the plaintext becomes ID. That ID is both the public identity and the AES
-        /// password in ProtectedMemoryHelper.
+        /// The SHA-512 of the plaintext becomes ID, the public identity.
         /// </summary>
         private void initialized(ref byte[] BytesToProtect, bool ClearSourceArray, MemoryProtectionMode ProtectionMode, bool IsString)
         {
@@ -221,9 +223,9 @@ namespace System.Security.CryptographyX.Memory
             var other = obj as ProtectedBytes;
             if (other == null) return false;
             
-            // Equality compares only hash codes of the base64 IDs, so it depends on matching
+            // Equality compares the hash codes and then the base64 IDs, so it depends on matching
             // SHA-512 values.
-            return GetHashCode() == other.GetHashCode();//memory protected
+            return GetHashCode() == other.GetHashCode() && sID == other.sID;//memory protected
         }
 
         public override int GetHashCode()//Note: this must be a memory protected hashcode
@@ -306,6 +308,7 @@ namespace System.Security.CryptographyX.Memory
             Utils.ClearByteArrayFromMemory(ref ID, true);
             Utils.ClearByteArrayFromMemory(ref Data, true);
             Utils.ClearByteArrayFromMemory(ref DataAesEncrypted, true);
+            Utils.ClearByteArrayFromMemory(ref AesPassword, true);
 
             this.Disposed = true;
         }

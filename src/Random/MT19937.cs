@@ -349,7 +349,7 @@ namespace System.Security.CryptographyX.Random
                 next = genrand64_int64() & (ulong)0x7fffffffffffffffL;
             }
             while (next == 0x7fffffffffffffffL);
-            return (int)next;
+            return (int)(next >> 32);
         }
     }
 }

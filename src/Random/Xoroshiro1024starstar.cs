@@ -149,7 +149,7 @@ namespace System.Security.CryptographyX.Random
                 next = NextInnerULong() & (ulong)0x7fffffffffffffffL;
             }
             while (next == 0x7fffffffffffffffL);
-            return (int)next;
+            return (int)(next >> 32);
         }
 
         protected void DoSampleBytes(byte[] buffer)
@@ -247,13 +247,13 @@ namespace System.Security.CryptographyX.Random
         }
 
         /// <summary>
-        /// Reads s[1] and rewrites s[0] and s[1] without reading or advancing p.
+        /// The same step as NextULong: reads the word after p, rewrites it and s[p], and advances p.
         /// </summary>
         private ulong NextInnerULong()
         {
-            ulong result_starstar = RotateLeft(s[1] * 5, 7) * 9;
+            ulong result_starstar = RotateLeft(s[(p + 1) & 15] * 5, 7) * 9;
 
-            var p0 = 0;
+            var p0 = p;
             var i = p0;
             p0 = (p0 + 1) & 15;
             ulong s_p0 = s[p0];
@@ -262,6 +262,7 @@ namespace System.Security.CryptographyX.Random
             s_p ^= s_p0;
             s[i] = RotateLeft(s_p0, 25) ^ s_p ^ (s_p << 27); // a, b
             s[p0] = RotateLeft(s_p, 36); // c
+            p = p0;
 
             return result_starstar;
         }

@@ -72,6 +72,14 @@ namespace System.Security.CryptographyX.Tests
             Assert.Equal(data.Skip(bs * 2).Take(bs).ToArray(), aaes.EncryptDecrypt(block2, 2, CryptoMode.Decrypt));
         }
 
+        // Hands out at most 1000 bytes a read, as network and decompressing streams may.
+        class ShortReads : MemoryStream
+        {
+            public ShortReads(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
+            public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 1000)]);
+        }
+
         [Fact]
         public void Streams_RoundTrip()
         {
@@ -80,6 +88,9 @@ namespace System.Security.CryptographyX.Tests
             var encrypted = new MemoryStream();
             aaes.EncryptDecrypt(new MemoryStream(data), encrypted, CryptoMode.Encrypt);
             Assert.Equal(aaes.EncryptDecrypt(data, CryptoMode.Encrypt), encrypted.ToArray());
+            var fromShortReads = new MemoryStream();
+            aaes.EncryptDecrypt(new ShortReads(data), fromShortReads, CryptoMode.Encrypt);
+            Assert.Equal(encrypted.ToArray(), fromShortReads.ToArray());
             var decrypted = new MemoryStream();
             aaes.EncryptDecrypt(new MemoryStream(encrypted.ToArray()), decrypted, CryptoMode.Decrypt);
             Assert.Equal(data, decrypted.ToArray());

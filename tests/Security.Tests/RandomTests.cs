@@ -93,6 +93,32 @@ namespace System.Security.CryptographyX.Tests
             Assert.Equal(new ulong[] { 2823927322122118004, 3190175949426974722 }, Take(x, 2));
         }
 
+        class MTSamples : MT19937
+        {
+            public MTSamples(ulong seed) : base(seed) { }
+            public int Integer() => DoSampleInteger();
+        }
+
+        class XoroshiroSamples : Xoroshiro1024starstar
+        {
+            public XoroshiroSamples(ulong seed) : base(seed) { }
+            public int Integer() => DoSampleInteger();
+            public double Sample() => DoSample();
+        }
+
+        // The protected samplers give integers in [0, 2^31-1], and xoroshiro's doubles follow its own sequence.
+        [Fact]
+        public void Samplers_Stay_In_Range_And_On_The_Sequence()
+        {
+            var mt = new MTSamples(3);
+            var xoroshiro = new XoroshiroSamples(3);
+            Assert.All(Enumerable.Range(0, 64).SelectMany(_ => new[] { mt.Integer(), xoroshiro.Integer() }), i => Assert.True(i >= 0));
+
+            var sampler = new XoroshiroSamples(3);
+            var expected = Take(new Xoroshiro1024starstar(3), 20).Select(u => (u >> 11) * (1.0 / (1ul << 53)));
+            Assert.Equal(expected, Enumerable.Range(0, 20).Select(_ => sampler.Sample()));
+        }
+
         [Fact]
         public void Random_Sources_By_Name()
         {

@@ -196,7 +196,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             byte[] buffer = new byte[BLOCKSIZE * 256];
             int red = 0;
             long BlockStartIndex = 0;
-            while ((red = SourceStream.Read(buffer, 0, buffer.Length)) > 0)
+            while ((red = SourceStream.ReadAtLeast(buffer, buffer.Length, false)) > 0)
             {
                 byte[] result_decrypted = EncryptDecrypt(buffer, 0, red, BlockStartIndex, Encoder_Mode);
                 DestStream.Write(result_decrypted, 0, red);

@@ -94,11 +94,13 @@ namespace System.Security.CryptographyX.Random.PRNG
 
             // get sign 
             if (tmp > int.MaxValue) result = -result;
+            // int.MaxValue alone would map to exactly 1, so it takes the next value down.
+            if (result == int.MaxValue) result--;
 
             double dresult = result;
 
-            // The shift and divide map int.MinValue to int.MaxValue onto a range about 0 to 1; for
-            // example 0 becomes about 0.5.
+            // The shift and divide map int.MinValue to int.MaxValue - 1 onto a range about 0 to
+            // below 1; for example 0 becomes about 0.5.
             dresult += ((double)int.MaxValue - 1);
             dresult /= ((double)int.MaxValue * 2 - 1);
 
