@@ -321,8 +321,6 @@ namespace System.Security.CryptographyX
         {
             if (arr != null && arr.Length > 0)
                 Array.Clear(arr, 0, arr.Length);
-
-            arr = null;
         }
 
         public static void ClearByteArrayFromMemory(ref byte[] b, bool SetToNull)
@@ -452,9 +450,7 @@ namespace System.Security.CryptographyX
 
         public static void Reverse<T>(this T[] arr)
         {
-            int i = 0;
-            int j = arr.Length;
-            Reverse(arr, i, j);
+            Reverse(arr, 0, arr.Length);
         }
 
         public static void Reverse<T>(this T[] arr, int index, int length)
@@ -545,8 +541,7 @@ namespace System.Security.CryptographyX
             if (offset < 0 || offset + 3 >= b.Length)
                 throw new ArgumentOutOfRangeException(nameof(offset));
 
-            int d = offset;
-            return (uint)b[d] | (((uint)b[d + 1]) << 8) | (((uint)b[d + 2]) << 16) | (((uint)b[d + 3]) << 24);
+            return (uint)b[offset] | (((uint)b[offset + 1]) << 8) | (((uint)b[offset + 2]) << 16) | (((uint)b[offset + 3]) << 24);
         }
 
         public static ushort ToUInt16(this byte[] b, int offset = 0)
@@ -557,7 +552,7 @@ namespace System.Security.CryptographyX
             if (offset < 0 || offset + 1 >= b.Length)
                 throw new ArgumentOutOfRangeException(nameof(offset));
 
-            return (ushort)(b[offset + 0] | (b[1 + offset] << 8));
+            return (ushort)(b[offset] | (b[1 + offset] << 8));
         }
 
         public static ulong ToUInt64(this byte[] b, int offset = 0)
@@ -569,9 +564,8 @@ namespace System.Security.CryptographyX
             if (offset < 0 || offset + 7 >= b.Length)
                 throw new ArgumentOutOfRangeException(nameof(offset));
 
-            int id = offset;
-            return (ulong)b[id + 0] | ((ulong)b[id + 1] << 8) | ((ulong)b[id + 2] << 16) | ((ulong)b[id + 3] << 24)
-                | ((ulong)b[id + 4] << 32) | ((ulong)b[id + 5] << 40) | ((ulong)b[id + 6] << 48) | ((ulong)b[id + 7] << 56);
+            return (ulong)b[offset] | ((ulong)b[offset + 1] << 8) | ((ulong)b[offset + 2] << 16) | ((ulong)b[offset + 3] << 24)
+                | ((ulong)b[offset + 4] << 32) | ((ulong)b[offset + 5] << 40) | ((ulong)b[offset + 6] << 48) | ((ulong)b[offset + 7] << 56);
         }
 
         public static byte[] UInt16ToBytes(ushort val)
@@ -683,16 +677,14 @@ namespace System.Security.CryptographyX
 
             var b_2_filling = new byte[b.Length];
 
-            byte[] mixedBytes = b;
-
             var passSALT = CombineByteArrays(pass, SALT);
 
             var hashSHA512 = GetSHA512(passSALT);
 
             if (IsEncrypting)
-                MaskBytes_Encrypt(seed, rnd_source, ref b_2_filling, mixedBytes, hashSHA512);
+                MaskBytes_Encrypt(seed, rnd_source, ref b_2_filling, b, hashSHA512);
             else
-                MaskBytes_Decrypt(seed, rnd_source, ref b_2_filling, mixedBytes, hashSHA512);
+                MaskBytes_Decrypt(seed, rnd_source, ref b_2_filling, b, hashSHA512);
 
             passSALT.Dispose();
             hashSHA512.Dispose();
@@ -830,19 +822,13 @@ namespace System.Security.CryptographyX
 
         static ulong GetSEED(long blockindex, byte[] bKEY, byte[] SALT)
         {
-            ulong indd = (ulong)blockindex;
-            if (indd == 0)
-                indd = 0;
-
-            indd++;
-            var seed = indd;
+            var seed = (ulong)blockindex + 1;
             var k = new byte[8];
             Buffer.BlockCopy(bKEY, 0, k, 0, Math.Min(8, bKEY.Length));
             if (k[7] > 126)
                 k[7] = 126;
 
-            var originalk = ToUInt64(k);
-            seed += originalk;
+            seed += ToUInt64(k);
 
             var buff = new byte[SALT.Length + 8];
             Buffer.BlockCopy(SALT, 0, buff, 0, SALT.Length);
@@ -852,9 +838,7 @@ namespace System.Security.CryptographyX
 
             using (DeriveBytesRfc2898 derive = new DeriveBytesRfc2898(bKEY, buff, 1, HashAlgorithmNameX.SHA512, null))
             {
-                var derived = derive.GetBytes(8);
-                seed = ToUInt64(derived);
-                return seed;
+                return ToUInt64(derive.GetBytes(8));
             }
         }
     }

@@ -148,22 +148,9 @@ namespace System.Security.CryptographyX.KeyDerivation
 					Utils.ClearByteArrayFromMemory(ref _PassBytes, true);
 					return holdedIV;
 				}
-				byte[] Key;
-
-
-				ulong memorykb = (ulong)memorysize;
-				uint TimeCost = (uint)iterationcount;
-				uint Parallel = (uint)2;
-				uint newHashLength = (uint)KeySize;
-
+				uint Parallel = 2;
 				var Argon2KDF = new Argon2IDKdf();
-
-
-
-
-				Key = Argon2KDF.Transform(_PassBytes, salt, null, null, newHashLength, Parallel, TimeCost, memorykb);
-
-
+				byte[] Key = Argon2KDF.Transform(_PassBytes, salt, null, null, KeySize, Parallel, iterationcount, memorysize);
 
 				var newIV = new IVKey();
 				newIV.ID = _ID;

@@ -161,7 +161,7 @@ namespace System.Security.CryptographyX.Memory
 
             // buffer_tmp
             byte[] buffer_tmp = new byte[BytesToProtect.Length];
-            for (int i = 0; i <= BytesToProtect.Length - 1; i++)
+            for (int i = 0; i < BytesToProtect.Length; i++)
                 buffer_tmp[i] = BytesToProtect[i];
             
             // Equal plaintexts give equal IDs, and Equals and GetHashCode rely on this.
@@ -180,7 +180,7 @@ namespace System.Security.CryptographyX.Memory
             if (DataLengthOriginal % 512 != 0)
             {
                 // ensure padded buffer is not less than 512 bytes
-                DataLength_multiple_of_16 = Convert.ToInt32((Convert.ToInt32(Math.Floor(DataLengthOriginal / 512d) + 1)) * 512);
+                DataLength_multiple_of_16 = (DataLengthOriginal / 512 + 1) * 512;
                 
                 // padded buffer
                 Data = new byte[DataLength_multiple_of_16];

@@ -68,12 +68,12 @@ namespace System.Security.CryptographyX.Memory
                     {
                         using (CryptoStream cryptoStream = new CryptoStream(memoryStream, DeAesEncryption, CryptoStreamMode.Read))
                         {
-                            byte[] tmpdata = new byte[Buffer.Length - 1 + 1];
+                            byte[] tmpdata = new byte[Buffer.Length];
 
                             // A single Read fills the whole buffer here. The result is cut to the
                             // count actually returned.
                             int returncount = cryptoStream.Read(tmpdata, 0, tmpdata.Length);
-                            byte[] newData = new byte[returncount - 1 + 1];
+                            byte[] newData = new byte[returncount];
                             System.Buffer.BlockCopy(tmpdata, 0, newData, 0, newData.Length);
 
                             Buffer = newData;

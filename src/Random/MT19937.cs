@@ -252,7 +252,7 @@ namespace System.Security.CryptographyX.Random
             // discarded. An empty buffer consumes no draw.
             if (x < buffer_2_fill.Length)
             {
-                var l = (ulong)genrand64_int64();
+                var l = genrand64_int64();
                 while (x < buffer_2_fill.Length)
                 {
                     buffer_2_fill[x++] = (byte)l;
@@ -346,7 +346,7 @@ namespace System.Security.CryptographyX.Random
             do
             {
                 // Clears the sign bit and redraws when the result equals 0x7fffffffffffffff.
-                next = genrand64_int64() & (ulong)0x7fffffffffffffffL;
+                next = genrand64_int64() & 0x7fffffffffffffffUL;
             }
             while (next == 0x7fffffffffffffffL);
             return (int)(next >> 32);

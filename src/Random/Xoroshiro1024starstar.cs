@@ -85,19 +85,15 @@ namespace System.Security.CryptographyX.Random
             int p = 0;
             for (int i = 0; i < values.Length; i++)
             {
-                {
-                    values[i] = (RotateLeft(s[(p + 1) & 15] * 5, 7) * 9 >> 11) * REAL_UNIT_UINT;
-                    {
-                        int p0 = p;
-                        p = (p + 1) & 15;
-                        ulong s_p0 = s[p];
-                        ulong s_p = s[p0];
+                values[i] = (RotateLeft(s[(p + 1) & 15] * 5, 7) * 9 >> 11) * REAL_UNIT_UINT;
+                int p0 = p;
+                p = (p + 1) & 15;
+                ulong s_p0 = s[p];
+                ulong s_p = s[p0];
 
-                        s_p ^= s_p0;
-                        s[p0] = RotateLeft(s_p0, 25) ^ s_p ^ (s_p << 27); // a, b
-                        s[p] = RotateLeft(s_p, 36); // c
-                    }
-                }
+                s_p ^= s_p0;
+                s[p0] = RotateLeft(s_p0, 25) ^ s_p ^ (s_p << 27); // a, b
+                s[p] = RotateLeft(s_p, 36); // c
             }
         }
 
@@ -146,7 +142,7 @@ namespace System.Security.CryptographyX.Random
             ulong next;
             do
             {
-                next = NextInnerULong() & (ulong)0x7fffffffffffffffL;
+                next = NextInnerULong() & 0x7fffffffffffffffUL;
             }
             while (next == 0x7fffffffffffffffL);
             return (int)(next >> 32);
@@ -236,7 +232,7 @@ namespace System.Security.CryptographyX.Random
             for (int i = 0; i < JUMP.Length; i++)
                 for (int b = 0; b < 64; b++)
                 {
-                    if ((long)(JUMP[i] & (1ul << b)) != 0)
+                    if ((JUMP[i] & (1ul << b)) != 0)
                         for (int j = 0; j < this.s.Length; j++)
                             t[j] ^= s[(j + p) & (this.s.Length - 1)];
                     NextULong();
@@ -253,9 +249,8 @@ namespace System.Security.CryptographyX.Random
         {
             ulong result_starstar = RotateLeft(s[(p + 1) & 15] * 5, 7) * 9;
 
-            var p0 = p;
-            var i = p0;
-            p0 = (p0 + 1) & 15;
+            var i = p;
+            var p0 = (p + 1) & 15;
             ulong s_p0 = s[p0];
             ulong s_p = s[i];
 

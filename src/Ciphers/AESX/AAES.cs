@@ -75,7 +75,6 @@ namespace System.Security.CryptographyX.Ciphers.AESX
                 if (AESInitIteration % 2 != 0) AESInitIteration += 1;
                 BLOCKSIZE = CSPRNG.Next_int(8192, 65536);
             }
-            int derive_pass_bysalt_iteration = KeyDerivationIterationCount;
             int deriv_BlockFrom_iter = (int)Math.Ceiling(3 * 512 * ((double)KeyDerivationIterationCount / AESInitIteration));
             if (deriv_BlockFrom_iter < 2) deriv_BlockFrom_iter = 2;
             ProtectedBytes shaedwrapped = new ProtectedBytes(ref shaed, false, ProtectedBytes.MemoryProtectionMode.AES,false);
@@ -84,7 +83,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             byte[] KEY_bytes = new byte[output_len];          
             if (Key_Derivation == KeyDerivations.Rfc2898)
             {
-                KEY_bytes = DeriveBytesHelper.Drive_Bytes_Rfc2898_V1(shaedwrapped, null, derive_pass_bysalt_iteration, HashAlgorithmNameX.SHA512, output_len, prng0).KEY.GetBytes();
+                KEY_bytes = DeriveBytesHelper.Drive_Bytes_Rfc2898_V1(shaedwrapped, null, KeyDerivationIterationCount, HashAlgorithmNameX.SHA512, output_len, prng0).KEY.GetBytes();
                 Utils.XOR_With(KEY_bytes, _pass_);
             }
             if (Key_Derivation == KeyDerivations.Argon2id)
@@ -94,7 +93,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             }
             if (Key_Derivation == KeyDerivations.Mixed_Rfc2898_Argon2id)
             {
-                int derive_pass_bysalt_iteration_ = derive_pass_bysalt_iteration;
+                int derive_pass_bysalt_iteration_ = KeyDerivationIterationCount;
                 int deriv_BlockFrom_iter_ = deriv_BlockFrom_iter;
                 if (derive_pass_bysalt_iteration_ % 2 != 0) { derive_pass_bysalt_iteration_++; }
                 if (deriv_BlockFrom_iter_ % 2 != 0) { deriv_BlockFrom_iter_++; }
@@ -145,8 +144,6 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             shaedwrapped.Dispose(); shaedwrapped = null;
             Utils.Dispose(KEY_bytes);
             Utils.Dispose(_pass_);
-            prng0 = null;
-            prng = null;
         }
 
         public byte[] EncryptDecrypt(byte[] Data, CryptoMode Encoder_Mode,bool IsFinalData= true)
@@ -165,7 +162,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
 
             byte[] rslt = EncryptDecrypt(Data, offset, count, BlockIndexCounter, Encoder_Mode);
             if (IsFinalData) BlockIndexCounter = 0;
-            else BlockIndexCounter += (long)(count / (double)BLOCKSIZE);
+            else BlockIndexCounter += count / BLOCKSIZE;
             return rslt;
         }
 
@@ -184,8 +181,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             if (Data.Length - offset < count) throw new ArgumentException("invalid offset length");
             if (BlockStartIndex < 0) throw new ArgumentOutOfRangeException("BlockStartIndex must >=0");
             bool IsEncrypt = Encoder_Mode == CryptoMode.Encrypt;
-            byte[] rslt = MapBlockBytes(Data, offset, count, BlockStartIndex, 0, IsEncrypt);
-            return rslt;
+            return MapBlockBytes(Data, offset, count, BlockStartIndex, 0, IsEncrypt);
         }
 
         public void EncryptDecrypt(Stream SourceStream, Stream DestStream, CryptoMode Encoder_Mode)
@@ -200,7 +196,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             {
                 byte[] result_decrypted = EncryptDecrypt(buffer, 0, red, BlockStartIndex, Encoder_Mode);
                 DestStream.Write(result_decrypted, 0, red);
-                BlockStartIndex += (long)(red / (double)BLOCKSIZE);
+                BlockStartIndex += red / BLOCKSIZE;
             }
         }
         internal byte[] MapBlockBytes(byte[] Data, int offset, int count, long BlockStartIndex,  int BlockOffset, bool IsEncrypt)
@@ -208,8 +204,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             byte[] rslt = new byte[count];
             try
             {
-                long BlockIndex = BlockStartIndex;
-                IEnumerable<Block> L = Utils.CreateBlocksFromBytes(Data, offset,count, BLOCKSIZE, BlockIndex);
+                IEnumerable<Block> L = Utils.CreateBlocksFromBytes(Data, offset,count, BLOCKSIZE, BlockStartIndex);
                 ParallelOptions op = new ParallelOptions() { MaxDegreeOfParallelism = 8 };
                 object rslt_locker = new object();
                 Parallel.ForEach(L, op, (blck) => 
@@ -231,12 +226,9 @@ namespace System.Security.CryptographyX.Ciphers.AESX
         private static object GetSEED_locker = new object();
         private ulong GetSEED(long blockindex)
         {
-            ulong rslt = (ulong)blockindex;
             lock (GetSEED_locker)
             {
-                rslt = rslt + 1;
-                ulong _Value = rslt;
-                _Value += BLOCK_INDEX_OFFSET;
+                ulong _Value = (ulong)blockindex + 1 + BLOCK_INDEX_OFFSET;
                 if (SALT_4_SEED == null)
                 {
                     SALT_4_SEED = new byte[SALT_.Length + 8];
@@ -244,7 +236,6 @@ namespace System.Security.CryptographyX.Ciphers.AESX
                 }
                 byte[] BytedValue = Utils.UInt64ToBytes(_Value);
                 Buffer.BlockCopy(BytedValue, 0, SALT_4_SEED, SALT_.Length, BytedValue.Length);
-                byte[] DerivedBytes;
                 if (Seeder_Rfc2898 == null)
                 {
                     byte[] pass_bytes = KEY_.GetBytes();
@@ -252,9 +243,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
                     Utils.Dispose(pass_bytes);
                 }
                 Seeder_Rfc2898.Salt = SALT_4_SEED;
-                DerivedBytes = Seeder_Rfc2898.GetBytes(8);
-                _Value = Utils.ToUInt64(DerivedBytes, 0);
-                return _Value;
+                return Utils.ToUInt64(Seeder_Rfc2898.GetBytes(8), 0);
             }
         }
 

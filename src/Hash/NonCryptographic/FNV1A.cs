@@ -20,7 +20,7 @@ namespace System.Security.CryptographyX.Hash.NonCryptographic
 
             for (int i = 0; i < data.Length; i++)
             {
-                hash ^= (byte)data[i];
+                hash ^= data[i];
                 hash *= FnvPrime64;
             }
 
@@ -33,7 +33,7 @@ namespace System.Security.CryptographyX.Hash.NonCryptographic
             uint hash = FnvInit;
             for (int i = 0; i < data.Length; i++)
             {
-                hash ^= (byte)data[i];
+                hash ^= data[i];
                 hash *= FnvPrime;
             }
             return hash;

@@ -140,13 +140,13 @@ namespace System.Security.CryptographyX.Random.PRNG
             if (minValue > maxValue) throw new ArgumentOutOfRangeException("minValue", "Argument_MinMaxValue");
             // The span is computed in long so that, for example, int.MinValue to int.MaxValue
             // cannot overflow int.
-            long num = (long)maxValue - (long)minValue;
-            if (num <= (long)int.MaxValue)
+            long num = (long)maxValue - minValue;
+            if (num <= int.MaxValue)
             {
-                return (int)(Next_Double_small() * (double)num) + minValue;
+                return (int)(Next_Double_small() * num) + minValue;
             }
             // A span wider than int.MaxValue uses the 64-bit double for finer resolution.
-            return (int)((long)(Next_Double() * (double)num) + (long)minValue);
+            return (int)((long)(Next_Double() * num) + minValue);
         }
 
         public ulong Next_Ulong()
@@ -154,7 +154,7 @@ namespace System.Security.CryptographyX.Random.PRNG
             byte[] value = Seeder_Rfc2898.GetBytes(8);
 
             // The 8 bytes are read little-endian: byte 0 is the least significant.
-            return (ulong)(
+            return (
                 ((ulong)value[0]) |
                 ((ulong)value[1] << 8) |
                 ((ulong)value[2] << 16) |
@@ -202,7 +202,7 @@ namespace System.Security.CryptographyX.Random.PRNG
         {
             byte[] value = Seeder_Rfc2898.GetBytes(1);
 
-            return (uint)(value[0]);
+            return value[0];
         }
 
         public byte[] NextBytes(int count)
@@ -250,8 +250,7 @@ namespace System.Security.CryptographyX.Random.PRNG
                 }
             }
 
-            lookup_table = null;
-            return shuffled.ToArray();
+            return shuffled;
         }
 
         /// <summary>
@@ -277,7 +276,7 @@ namespace System.Security.CryptographyX.Random.PRNG
             int index = 0;
             // The main loop writes whole 8-byte words. With length 7 or less the bound is 0 or
             // below, so only the tail path runs.
-            int loopbound = buffer_2_fill.Length - 7;//7 = sizeof(ulong)-1;
+            int loopbound = buffer_2_fill.Length - sizeof(ulong) + 1;
 
             while (index < loopbound)
             {
