@@ -41,8 +41,8 @@ namespace System.Security.CryptographyX
             var tbl_number = 0;
             var tbl = tables[tbl_number];
 
-            var staggeredStart = minBufLen - 7;
-            while (len < staggeredStart)
+            var loopbound = minBufLen - 7;
+            while (len < loopbound)
             {
 
                 var bytesOfRandomSource = random_var.NextULong();
@@ -107,8 +107,8 @@ namespace System.Security.CryptographyX
             var tbl_number = 0;
             var tbl = tables[tbl_number];
 
-            var staggeredStart = minBufLen - 7;
-            while (len < staggeredStart)
+            var loopbound = minBufLen - 7;
+            while (len < loopbound)
             {
 
                 var bytesOfRandomSource = random_var.NextULong();
@@ -180,8 +180,8 @@ namespace System.Security.CryptographyX
             for (int i = 0; i < 8; i++)
                 arrLast8[i] = tbl.ValueOf(buffer_saltedPassword[i]);
 
-            var staggeredStart = minBufLen - 7;
-            while (len < staggeredStart)
+            var loopbound = minBufLen - 7;
+            while (len < loopbound)
             {
                 var bytesOfRandomSource = random_var.NextULong();
 
@@ -249,8 +249,8 @@ namespace System.Security.CryptographyX
             for (int i = 0; i < 8; i++)
                 arrLast8[i] = tbl.ValueOf(buffer_saltedPassword[i]);
 
-            var staggeredStart = minBufLen - 7;
-            while (len < staggeredStart)
+            var loopbound = minBufLen - 7;
+            while (len < loopbound)
             {
                 var bytesOfRandomSource = random_var.NextULong();
 
@@ -709,8 +709,8 @@ namespace System.Security.CryptographyX
             var tblCounter = 0;
             var lastHashIndex = 0;
 
-            var staggeredStart = minBufLen - 7;
-            while (len < staggeredStart)
+            var loopbound = minBufLen - 7;
+            while (len < loopbound)
             {
 
                 var bytesOfRandomSource = random_var.NextULong();
@@ -773,8 +773,8 @@ namespace System.Security.CryptographyX
             var tblCounter = 0;
             var lastHashIndex = 0;
 
-            var staggeredStart = minBufLen - 7;
-            while (len < staggeredStart)
+            var loopbound = minBufLen - 7;
+            while (len < loopbound)
             {
                 var bytesOfRandomSource = random_var.NextULong();
 

@@ -15,7 +15,7 @@ namespace System.Security.CryptographyX.KeyDerivation
 		private static object locker_Argon2id = new object();
 		private static object locker_Rfc2898 = new object();
 
-		private static string GenerateIDformSaltAndPass(byte[] salt, byte[] PassBytes, byte[] version)
+		private static string GenerateIDFromSaltAndPass(byte[] salt, byte[] PassBytes, byte[] version)
 		{
 			if (salt == null || salt.Length < 16)
 				salt = (byte[])FixedSalt.Clone();
@@ -45,8 +45,8 @@ namespace System.Security.CryptographyX.KeyDerivation
 					_PassBytes = passWordSecure.GetBytes();
 
 				byte[] salt = Utils.GetSHA512(_PassBytes);
-				byte[] thisv = (new UTF8Encoding(false)).GetBytes("Drive_Bytes_Rfc2898_V0");
-				string _ID = GenerateIDformSaltAndPass(salt, _PassBytes, thisv);
+				byte[] version = (new UTF8Encoding(false)).GetBytes("Drive_Bytes_Rfc2898_V0");
+				string _ID = GenerateIDFromSaltAndPass(salt, _PassBytes, version);
 				IVKey holdedIV = null;
 				if (IVKeyHolder_Rfc2898.TryGetValue(_ID, out holdedIV))
 				{
@@ -98,8 +98,8 @@ namespace System.Security.CryptographyX.KeyDerivation
 					salt = (byte[])FixedSalt.Clone();
 				else
 					salt = (byte[])Salt.Clone();
-				byte[] thisv = (new UTF8Encoding(false)).GetBytes($"Drive_Bytes_Rfc2898_V1:{iterationcount}:{algo}:{KeySize}");
-				string _ID = GenerateIDformSaltAndPass(salt, _PassBytes, thisv);
+				byte[] version = (new UTF8Encoding(false)).GetBytes($"Drive_Bytes_Rfc2898_V1:{iterationcount}:{algo}:{KeySize}");
+				string _ID = GenerateIDFromSaltAndPass(salt, _PassBytes, version);
 				IVKey holdedIV = null;
 				if (IVKeyHolder_Rfc2898.TryGetValue(_ID, out holdedIV))
 				{
@@ -139,8 +139,8 @@ namespace System.Security.CryptographyX.KeyDerivation
 					salt = (byte[])FixedSalt.Clone();
 				else
 					salt = (byte[])Salt.Clone();
-				byte[] thisv = (new UTF8Encoding(false)).GetBytes($"Drive_Bytes_Argon2id_V1:{iterationcount}:{KeySize}:{memorysize}");
-				string _ID = GenerateIDformSaltAndPass(salt, _PassBytes, thisv);
+				byte[] version = (new UTF8Encoding(false)).GetBytes($"Drive_Bytes_Argon2id_V1:{iterationcount}:{KeySize}:{memorysize}");
+				string _ID = GenerateIDFromSaltAndPass(salt, _PassBytes, version);
 				IVKey holdedIV = null;
 				if (IVKeyHolder_Argon2id.TryGetValue(_ID, out holdedIV))
 				{

@@ -124,7 +124,7 @@ namespace System.Security.CryptographyX.Memory
         private MemoryProtectionMode ProtectionMode_ = MemoryProtectionMode.AES;
 
         /// <summary>
-        /// DataLengthChar set here is recomputed from the UTF-8 bytes in initialized, because
+        /// DataLengthChar set here is recomputed from the UTF-8 bytes in Initialize, because
         /// IsString is passed as true.
         /// </summary>
         public ProtectedBytes(ref char[] CharsToProtect, bool ClearSourceArray, MemoryProtectionMode ProtectionMode)
@@ -136,18 +136,18 @@ namespace System.Security.CryptographyX.Memory
             if (ClearSourceArray)
                 Utils.ClearByteArrayFromMemory(ref CharsToProtect, false);
 
-            initialized(ref BytesToProtect, ClearSourceArray, ProtectionMode, true);
+            Initialize(ref BytesToProtect, ClearSourceArray, ProtectionMode, true);
         }
 
         public ProtectedBytes(ref byte[] BytesToProtect, bool ClearSourceArray, MemoryProtectionMode ProtectionMode, bool IsString)
         {
-            initialized(ref BytesToProtect, ClearSourceArray, ProtectionMode, IsString);
+            Initialize(ref BytesToProtect, ClearSourceArray, ProtectionMode, IsString);
         }
 
         /// <summary>
         /// The SHA-512 of the plaintext becomes ID, the public identity.
         /// </summary>
-        private void initialized(ref byte[] BytesToProtect, bool ClearSourceArray, MemoryProtectionMode ProtectionMode, bool IsString)
+        private void Initialize(ref byte[] BytesToProtect, bool ClearSourceArray, MemoryProtectionMode ProtectionMode, bool IsString)
         {
             ProtectionMode_ = ProtectionMode;
             IsStringData_ = IsString;

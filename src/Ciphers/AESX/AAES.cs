@@ -190,13 +190,13 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             if (SourceStream == null) throw new ArgumentNullException("DataStream is null");
             if (DestStream == null) throw new ArgumentNullException("DestStream is null");
             byte[] buffer = new byte[BLOCKSIZE * 256];
-            int red = 0;
+            int read = 0;
             long BlockStartIndex = 0;
-            while ((red = SourceStream.ReadAtLeast(buffer, buffer.Length, false)) > 0)
+            while ((read = SourceStream.ReadAtLeast(buffer, buffer.Length, false)) > 0)
             {
-                byte[] result_decrypted = EncryptDecrypt(buffer, 0, red, BlockStartIndex, Encoder_Mode);
-                DestStream.Write(result_decrypted, 0, red);
-                BlockStartIndex += red / BLOCKSIZE;
+                byte[] result = EncryptDecrypt(buffer, 0, read, BlockStartIndex, Encoder_Mode);
+                DestStream.Write(result, 0, read);
+                BlockStartIndex += read / BLOCKSIZE;
             }
         }
         internal byte[] MapBlockBytes(byte[] Data, int offset, int count, long BlockStartIndex,  int BlockOffset, bool IsEncrypt)
@@ -204,10 +204,10 @@ namespace System.Security.CryptographyX.Ciphers.AESX
             byte[] rslt = new byte[count];
             try
             {
-                IEnumerable<Block> L = Utils.CreateBlocksFromBytes(Data, offset,count, BLOCKSIZE, BlockStartIndex);
+                IEnumerable<Block> blocks = Utils.CreateBlocksFromBytes(Data, offset,count, BLOCKSIZE, BlockStartIndex);
                 ParallelOptions op = new ParallelOptions() { MaxDegreeOfParallelism = 8 };
                 object rslt_locker = new object();
-                Parallel.ForEach(L, op, (blck) => 
+                Parallel.ForEach(blocks, op, (blck) => 
                 {
                     byte[] mapblock_final = new byte[BlockFromSaltedPassword_.Length];
                     ulong _SEED_ = GetSEED(blck.BlockIndex);
