@@ -280,7 +280,7 @@ namespace System.Security.CryptographyX.Memory
         }
 
         /// <summary>
-        /// Relasease resources used by this class
+        /// Release resources used by this class
         /// </summary>
         public void Dispose()
         {

@@ -277,11 +277,11 @@ namespace System.Security.CryptographyX.Random
         }
 
         /// <summary>
-        /// Stain rotation to left with K bits, according to Xoshiro256+ algorithm
+        /// Rotation to left with K bits, according to Xoshiro256+ algorithm
         /// </summary>
         /// <param name="x"> Input data </param>
         /// <param name="k"> Integer k </param>
-        /// <returns> Stain rotated result </returns>
+        /// <returns> Rotated result </returns>
         public static ulong RotateLeft(ulong x, int k)
         {
             // Masking k with 63 makes k = 0 return x unchanged. For example, RotateLeft(1, 7) =

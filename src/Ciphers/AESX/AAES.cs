@@ -13,7 +13,7 @@ using System;
 namespace System.Security.CryptographyX.Ciphers.AESX
 {
     /// <summary>
-    /// A AES is a password-keyed byte-mapping block cipher, block size is derived from the key (8k to 64k)
+    /// AAES is a password-keyed byte-mapping block cipher, block size is derived from the key (8k to 64k)
     /// </summary>
     public class AAES : IDisposable
     {
@@ -31,7 +31,7 @@ namespace System.Security.CryptographyX.Ciphers.AESX
         ulong BLOCK_INDEX_OFFSET=0;
         byte[] SALT_4_SEED=null;
         /// <summary>
-        /// used for generatific seeds for seeding shared prng inside 'Utils.NextBytes' method
+        /// used for generating seeds for seeding shared prng inside 'Utils.NextBytes' method
         /// </summary>
         DeriveBytesRfc2898 Seeder_Rfc2898=null;
         List<ByteMapTable> tables_;
