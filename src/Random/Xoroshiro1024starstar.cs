@@ -243,23 +243,11 @@ namespace System.Security.CryptographyX.Random
         }
 
         /// <summary>
-        /// The same step as NextULong: reads the word after p, rewrites it and s[p], and advances p.
+        /// The same step as NextULong, so the samplers follow its sequence.
         /// </summary>
         private ulong NextInnerULong()
         {
-            ulong result_starstar = RotateLeft(s[(p + 1) & 15] * 5, 7) * 9;
-
-            var i = p;
-            var p0 = (p + 1) & 15;
-            ulong s_p0 = s[p0];
-            ulong s_p = s[i];
-
-            s_p ^= s_p0;
-            s[i] = RotateLeft(s_p0, 25) ^ s_p ^ (s_p << 27); // a, b
-            s[p0] = RotateLeft(s_p, 36); // c
-            p = p0;
-
-            return result_starstar;
+            return NextULong();
         }
 
         /// <summary>
